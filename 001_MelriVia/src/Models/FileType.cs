@@ -1,0 +1,13 @@
+namespace MelriVia.Models
+{
+    public enum FileType
+    {
+        Unknown,
+        Cab,
+        Exe,
+        Msi,
+        SBCBroker,
+        UnifyManager,
+        Appx
+    }
+}

@@ -1,0 +1,8 @@
+namespace MelriVia.Models
+{
+    public enum HardwareType
+    {
+        Hdd,
+        Pc
+    }
+}
