@@ -5,6 +5,7 @@ using System.Text;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MelriVia.Services;
+using MelriVia.Service;
 using log4net;
 using System.Globalization;
 using Newtonsoft.Json;
@@ -419,7 +420,12 @@ namespace MelriVia.Services
                         break;
 
                     default:
-                        break;
+                        return SVPNAPI.GetValueByAPI(new MelriVia.Model.ReceiveData
+                        {
+                            Method = revData.Method,
+                            Params = revData.Params,
+                            SystemType = revData.SystemType
+                        });
                 }
                 var hashStr = Cryptor.AESEncrypt256(Globals.SHA256Hash(repStr), Globals.SecretKey);
                 repStr = Globals.Base64Encode(Globals.Base64Encode(repStr) + "|" + hashStr);

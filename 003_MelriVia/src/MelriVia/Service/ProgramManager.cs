@@ -427,7 +427,7 @@ namespace MelriVia.Service
             var dispVersion = key.GetValue("DisplayVersion").ToString();
 
             if (string.Equals(dispName, productCode, StringComparison.CurrentCultureIgnoreCase) ||
-                string.Equals(key.ToString(), productCode, StringComparison.CurrentCultureIgnoreCase))
+                string.Equals(id, productCode, StringComparison.CurrentCultureIgnoreCase))
             {
               installStatus = 1;
               return Globals.IslatestVersion(dispVersion, lastVersion);
