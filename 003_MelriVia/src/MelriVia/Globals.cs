@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using IWshRuntimeLibrary;
 using log4net;
@@ -36,8 +37,23 @@ namespace MelriVia
         /// <summary>The key that signs every answer, made by MakeSecretKey.</summary>
         public static string SecretKey { get; private set; }
 
-        /// <summary>The tray icon of FormMain.</summary>
-        public static NotifyIcon NotifyIcon { get; set; }
+        private static NotifyIcon _notifyIcon;
+        private static SynchronizationContext _notifyIconContext;
+
+        /// <summary>The tray icon of FormMain, kept with the context of the thread that made it.</summary>
+        public static NotifyIcon NotifyIcon
+        {
+            get
+            {
+                return _notifyIcon;
+            }
+
+            set
+            {
+                _notifyIcon = value;
+                _notifyIconContext = SynchronizationContext.Current;
+            }
+        }
 
         public static string MakeSecretKey()
         {
@@ -91,6 +107,24 @@ namespace MelriVia
         public static string Base64Encode(string text)
         {
             return Cryptor.Base64Encode(text);
+        }
+
+        /// <summary>
+        /// Shows the tray icon's balloon tip, with the text it has now, on the thread that made the icon:
+        /// the downloads call it from theirs, and WinForms (Mono's above all) may not be used across threads.
+        /// </summary>
+        public static void ShowBalloonTip(int timeout)
+        {
+            var text = NotifyIcon.BalloonTipText;
+            SendOrPostCallback show = state =>
+            {
+                NotifyIcon.BalloonTipText = text;
+                NotifyIcon.ShowBalloonTip(timeout);
+            };
+            if (_notifyIconContext == null)
+                show(null);
+            else
+                _notifyIconContext.Post(show, null);
         }
 
         public static string GetClientOS()

@@ -148,7 +148,7 @@ namespace MelriVia.Service
             "Downloading Program: {0}", pInfo.FileName);
           Globals.NotifyIcon.BalloonTipText = string.Format(CultureInfo.InvariantCulture,
             ResourceStrings.BalloonTipText_Downloading(), pInfo.Name);
-          Globals.NotifyIcon.ShowBalloonTip(3000);
+          Globals.ShowBalloonTip(3000);
 
           using (var client = new WebClient())
           {
@@ -166,7 +166,7 @@ namespace MelriVia.Service
 
                 Globals.NotifyIcon.BalloonTipText = string.Format(CultureInfo.InvariantCulture,
                   ResourceStrings.BalloonTipText_Installing(), pInfo.Name);
-                Globals.NotifyIcon.ShowBalloonTip(3000);
+                Globals.ShowBalloonTip(3000);
 
                 //3.ファイルパスをセットする
                 pInfo.FullSetupPath = destinationPath;
