@@ -55,7 +55,10 @@ namespace MelriVia
             }
             catch (Exception ex)
             {
+                // Without its socket no page reaches the client. This is also how a second instance ends under
+                // Mono, whose other processes all show as mono-sgen to Program.Main's check.
                 _logger.Error(ex);
+                Close();
             }
         }
 
