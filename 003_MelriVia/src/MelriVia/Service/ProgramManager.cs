@@ -156,8 +156,6 @@ namespace MelriVia.Service
             if (File.Exists(destinationPath))
               File.Delete(destinationPath);
 
-            //1.ファイルダウンロード
-            client.DownloadFileAsync(new Uri(pInfo.DownloadPath), destinationPath);
             client.DownloadFileCompleted +=
               delegate (object o, AsyncCompletedEventArgs e)
               {
@@ -205,6 +203,9 @@ namespace MelriVia.Service
                   DoAfterCitrixInstall();
                 }
               };
+
+            //1.ファイルダウンロード
+            client.DownloadFileAsync(new Uri(pInfo.DownloadPath), destinationPath);
           }
         }
       }
