@@ -58,7 +58,7 @@ namespace MelriVia
                 // Without its socket no page reaches the client. This is also how a second instance ends under
                 // Mono, whose other processes all show as mono-sgen to Program.Main's check.
                 _logger.Error(ex);
-                Close();
+                BeginInvoke(new Action(Close));
             }
         }
 

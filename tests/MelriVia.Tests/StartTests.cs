@@ -53,6 +53,7 @@ namespace MelriVia.Tests
                     using (var second = StartMelriVia(exe))
                     {
                         Assert.True(second.WaitForExit(15000));
+                        Assert.Equal(0, second.ExitCode);
                     }
 
                     Assert.False(first.HasExited);
