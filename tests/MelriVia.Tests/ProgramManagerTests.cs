@@ -7,6 +7,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using MelriVia;
 using MelriVia.Service;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -28,6 +30,8 @@ namespace MelriVia.Tests
         private const string ThreeCode = "{A1B2C3D4-E5F6-0718-293A-4B5C6D7E8F90}";
         private const string ThreeUpgradeCode = "{12345678-9ABC-DEF0-1234-56789ABCDEF0}";
         private const string FourCode = "{C0FFEE00-1111-2222-3333-444455556666}";
+        private const string SevenCode = "{7E7E7E7E-0000-1111-2222-333344445555}";
+        private const string RunOnceKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce";
 
         private readonly HttpListener _server = new HttpListener();
         private readonly Dictionary<string, string> _files = new Dictionary<string, string>();
@@ -48,6 +52,7 @@ namespace MelriVia.Tests
             AddUninstallEntry(TwoCode, "Prog Two", "1.0", "MsiExec.exe /I" + TwoCode);
             AddUninstallEntry(ThreeCode, "Prog Three", "0.9", "MsiExec.exe /X" + ThreeCode);
             AddUninstallEntry(FourCode, "Prog Four", "1.5", "MsiExec.exe /X" + FourCode);
+            AddUninstallEntry(SevenCode, "Prog Seven", "1.0", "MsiExec.exe /X" + SevenCode);
             // Installer\UpgradeCodes names its keys and values by packed GUIDs.
             _keys.Add(UpgradeCodesKey + "87654321CBA90FED21436587A9CBED0F");
             using (var key = Registry.LocalMachine.CreateSubKey(_keys.Last()))
@@ -57,10 +62,11 @@ namespace MelriVia.Tests
 
             _files["programs.ini"] = Ini(
                 Program(1, "Prog One", "Sys02004", "Sys03003", OneCode, "1.0.0", "N", "", ""),
-                Program(2, "Prog Two", "Sys02004", "Sys03003", "Prog Two", "2.0", "Y", "Sys07002", TwoCode),
+                Program(2, "Prog Two", "Sys02004", "Sys03003", "Prog Two", "2.0", "Y", "Sys07002", TwoCode)
+                    + "SetupFileHash=" + Globals.SHA256Hash("setup of Two").ToUpperInvariant() + "\n",
                 Program(3, "Prog Three", "Sys02004", "Sys03004", ThreeUpgradeCode, "1.0", "Y", "Sys07004", ThreeUpgradeCode),
                 Program(4, "Prog Four", "Sys02004", "Sys03003", "Prog Four", "2.0", "Y", "Sys07003", "msiexec.exe /x " + FourCode + " /quiet"));
-            foreach (var name in new[] { "One", "Two", "Three", "Four" })
+            foreach (var name in new[] { "One", "Two", "Three", "Four", "Five", "Seven" })
             {
                 _files["setup/" + name + ".msi"] = "setup of " + name;
             }
@@ -90,6 +96,14 @@ namespace MelriVia.Tests
         [Fact]
         public void CheckUpdateSoftwareUninstallsThePreviousVersionsAndInstallsTheOutdatedOnes()
         {
+            // Two's setup matches its hash, Five's does not, Six's download fails; Seven asks to restart and reopen a page.
+            _files["programs.ini"] = _files["programs.ini"].Replace("count=4", "count=7")
+                + Program(5, "Prog Five", "Sys02004", "Sys03003", "Prog Five", "1.0", "N", "", "")
+                + "SetupFileHash=" + Globals.SHA256Hash("another setup") + "\n"
+                + Program(6, "Prog Six", "Sys02004", "Sys03003", "Prog Six", "1.0", "N", "", "")
+                + Program(7, "Prog Seven", "Sys02004", "Sys03003", "Prog Seven", "2.0", "Y", "Sys07003", "msiexec.exe /x " + SevenCode)
+                + "RebootYn=Y\nOpenUrl=http://example.test/\n";
+            Registry.CurrentUser.CreateSubKey(RunOnceKey).Dispose();
             var log = NewCommandLog();
             using (new FormMain())
             {
@@ -108,15 +122,32 @@ namespace MelriVia.Tests
                 "msiexec.exe /i " + Path.GetTempPath() + "MelriVia\\Download\\Two.msi /q",
                 "msiexec.exe /i " + Path.GetTempPath() + "MelriVia\\Download\\Three.msi /q",
                 "msiexec.exe /i " + Path.GetTempPath() + "MelriVia\\Download\\Four.msi /q",
+                "msiexec.exe /x " + SevenCode,
+                "shutdown.exe -r -t 0",
+                "msiexec.exe /i " + Path.GetTempPath() + "MelriVia\\Download\\Seven.msi /q",
             };
             var deadline = DateTime.Now.AddSeconds(30);
             while (DateTime.Now < deadline && ReadCommandLog(log).Split('\n').Length <= expected.Length)
             {
+                // The restart's question comes from the download's thread; OK, as a user answers it.
+                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Text == ResourceStrings.MelriVia_Caption()).ToList())
+                {
+                    box.BeginInvoke(new Action(() => box.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick()));
+                }
+
                 Thread.Sleep(200);
             }
 
+            // Time for what a failed download or a wrong hash would start to show.
+            Thread.Sleep(1000);
+
             var lines = ReadCommandLog(log).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(expected.OrderBy(l => l), lines.OrderBy(l => l));
+            using (var runOnce = Registry.CurrentUser.OpenSubKey(RunOnceKey, true))
+            {
+                Assert.EndsWith("iexplore.exe\" http://example.test/ ", (string)runOnce.GetValue("VDIReOpenUrl"));
+                runOnce.DeleteValue("VDIReOpenUrl");
+            }
         }
 
         [Fact]
@@ -150,6 +181,36 @@ namespace MelriVia.Tests
 
             Assert.Equal(new[] { 1, 0, 1, 1, 0, 0 }, programs.Select(p => p.VerionCheckStatus));
             Assert.Equal(new[] { 1, 1, 1, 1, 1, 0 }, programs.Select(p => p.InstalledStatus));
+        }
+
+        [Fact]
+        public void AFailedCheckLeavesTheNextProgramsCheckedAndAnInstalledBrokerCounts()
+        {
+            _keys.Add(@"SOFTWARE\Quavilor Networks\SmartAgent");
+            using (var key = Registry.LocalMachine.CreateSubKey(_keys.Last()))
+            {
+                key.SetValue("Version", "1.0");
+            }
+
+            var programs = new List<ProgramInfo>
+            {
+                // A latest build number that is no number fails Nasca's check.
+                new ProgramInfo { Name = "Nasca", VersionCheckMethod = 8, Version = "1.0" },
+                new ProgramInfo { Name = "Broker", VersionCheckMethod = 3, ExtraData = "SVPNBroker", Version = "2.0" },
+                new ProgramInfo { Name = "Prog One", VersionCheckMethod = 4, ExtraData = OneCode, Version = "1.0.0" },
+            };
+            Environment.SetEnvironmentVariable("NASCA_STUB_BUILD_NO", "100");
+            try
+            {
+                new ProgramManager().CheckVersionAllProgram(programs);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NASCA_STUB_BUILD_NO", null);
+            }
+
+            Assert.Equal(new[] { 0, 0, 1 }, programs.Select(p => p.VerionCheckStatus));
+            Assert.Equal(new[] { 0, 1, 1 }, programs.Select(p => p.InstalledStatus));
         }
 
         [Fact]

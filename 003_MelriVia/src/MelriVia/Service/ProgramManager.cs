@@ -45,76 +45,83 @@ namespace MelriVia.Service
           var verionCheckSuccess = false;
           var installStatus = 0;
 
-          switch (pInfo.VersionCheckMethod)
+          try
           {
-            case 1:
-              verionCheckSuccess = CheckProgramVersionDotNet(pInfo.Version, ref installStatus);
-              pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
-              pInfo.InstalledStatus = installStatus;
-              break;
-
-            case 2:
-              verionCheckSuccess = CheckVersionActiveX(pInfo.ExtraData, pInfo.Version, ref installStatus);
-              pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
-              pInfo.InstalledStatus = installStatus;
-              break;
-
-            case 3:
-              verionCheckSuccess =
-                CheckProgramVersionExe(pInfo.ExtraData, pInfo.Version, ref installStatus);
-              pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
-              pInfo.InstalledStatus = installStatus;
-              break;
-
-            case 4:
-              if (pInfo.Name.Contains("LORREVEXClient"))
-              {
-                verionCheckSuccess =
-                  CheckProgramVersionLORREVEXClient(pInfo.Version, ref installStatus);
+            switch (pInfo.VersionCheckMethod)
+            {
+              case 1:
+                verionCheckSuccess = CheckProgramVersionDotNet(pInfo.Version, ref installStatus);
                 pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
                 pInfo.InstalledStatus = installStatus;
-              }
-              else
-              {
-                if (CheckVersionSystem(pInfo.ExtraData, pInfo.Version, ref installStatus))
+                break;
+
+              case 2:
+                verionCheckSuccess = CheckVersionActiveX(pInfo.ExtraData, pInfo.Version, ref installStatus);
+                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                pInfo.InstalledStatus = installStatus;
+                break;
+
+              case 3:
+                verionCheckSuccess =
+                  CheckProgramVersionExe(pInfo.ExtraData, pInfo.Version, ref installStatus);
+                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                pInfo.InstalledStatus = installStatus;
+                break;
+
+              case 4:
+                if (pInfo.Name.Contains("LORREVEXClient"))
                 {
-                  pInfo.VerionCheckStatus = 1;
+                  verionCheckSuccess =
+                    CheckProgramVersionLORREVEXClient(pInfo.Version, ref installStatus);
+                  pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
                   pInfo.InstalledStatus = installStatus;
                 }
                 else
                 {
-                  var productCode = GetProductCodeFromUpgradeCode(pInfo.ExtraData);
-                  verionCheckSuccess =
-                    CheckVersionSystem(productCode, pInfo.Version, ref installStatus);
-                  pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
-                  pInfo.InstalledStatus = installStatus;
+                  if (CheckVersionSystem(pInfo.ExtraData, pInfo.Version, ref installStatus))
+                  {
+                    pInfo.VerionCheckStatus = 1;
+                    pInfo.InstalledStatus = installStatus;
+                  }
+                  else
+                  {
+                    var productCode = GetProductCodeFromUpgradeCode(pInfo.ExtraData);
+                    verionCheckSuccess =
+                      CheckVersionSystem(productCode, pInfo.Version, ref installStatus);
+                    pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                    pInfo.InstalledStatus = installStatus;
+                  }
                 }
-              }
 
-              break;
+                break;
 
-            case 5:
-              verionCheckSuccess =
-                CheckProgramVersionSBCBroker(pInfo.Version, ref installStatus);
-              pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
-              pInfo.InstalledStatus = installStatus;
-              break;
-            case 8:
-              verionCheckSuccess =
-                CheckProgramVersionNasca(pInfo.Version, ref installStatus);
-              pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
-              pInfo.InstalledStatus = installStatus;
-              break;
-            case 9:
-              verionCheckSuccess = CheckProgramVersionAppx(ref installStatus);
-              pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
-              pInfo.InstalledStatus = installStatus;
-              break;
+              case 5:
+                verionCheckSuccess =
+                  CheckProgramVersionSBCBroker(pInfo.Version, ref installStatus);
+                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                pInfo.InstalledStatus = installStatus;
+                break;
+              case 8:
+                verionCheckSuccess =
+                  CheckProgramVersionNasca(pInfo.Version, ref installStatus);
+                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                pInfo.InstalledStatus = installStatus;
+                break;
+              case 9:
+                verionCheckSuccess = CheckProgramVersionAppx(ref installStatus);
+                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                pInfo.InstalledStatus = installStatus;
+                break;
+            }
+
+            _logger.DebugFormat(CultureInfo.InvariantCulture,
+              "Program {0}: VerionCheckStatus={1}; InstalledStatus={2}",
+              pInfo.Name, pInfo.VerionCheckStatus, pInfo.InstalledStatus);
           }
-
-          _logger.DebugFormat(CultureInfo.InvariantCulture,
-            "Program {0}: VerionCheckStatus={1}; InstalledStatus={2}",
-            pInfo.Name, pInfo.VerionCheckStatus, pInfo.InstalledStatus);
+          catch (Exception ex)
+          {
+            _logger.Error(ex);
+          }
         }
       }
       catch (Exception ex)
@@ -159,6 +166,21 @@ namespace MelriVia.Service
             client.DownloadFileCompleted +=
               delegate (object o, AsyncCompletedEventArgs e)
               {
+                if (e.Error != null || e.Cancelled)
+                {
+                  _logger.Error(string.Format(CultureInfo.InvariantCulture,
+                    "Program {0} download is failed.", pInfo.FileName), e.Error);
+                  return;
+                }
+
+                if (!string.IsNullOrEmpty(pInfo.SetupFileHash) && !string.Equals(GetFileHash(destinationPath),
+                      pInfo.SetupFileHash, StringComparison.OrdinalIgnoreCase))
+                {
+                  _logger.ErrorFormat(CultureInfo.InvariantCulture,
+                    "Program {0} does not match its SetupFileHash.", pInfo.FileName);
+                  return;
+                }
+
                 _logger.InfoFormat(CultureInfo.InvariantCulture,
                   "Program {0} download is success.", pInfo.FileName);
 
@@ -350,6 +372,18 @@ namespace MelriVia.Service
     }
 
     /// <summary>
+    /// The SHA-256 of a downloaded file, in hexadecimal, as the program list's SetupFileHash gives it
+    /// </summary>
+    private static string GetFileHash(string path)
+    {
+      using (var sha = System.Security.Cryptography.SHA256.Create())
+      using (var stream = File.OpenRead(path))
+      {
+        return string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2", CultureInfo.InvariantCulture)));
+      }
+    }
+
+    /// <summary>
     /// Check Progam Version Exe
     /// </summary>
     private bool CheckProgramVersionExe(string extraData, string lastVer, ref int installStatus)
@@ -360,6 +394,8 @@ namespace MelriVia.Service
         const string subKeyName = @"SOFTWARE\Quavilor Networks\SmartAgent";
         const string keyName = @"Version";
         var currVer = Globals.RegistryLocalMachine(subKeyName, keyName);
+        if (!string.IsNullOrEmpty(currVer))
+          installStatus = 1;
         return Globals.IslatestVersion(currVer, lastVer);
       }
       else if (extraData == "bigipedgeclient" || extraData == "f5vpnapi" || extraData == "apm")
@@ -414,14 +450,13 @@ namespace MelriVia.Service
     private bool CheckVersionSystem(string productCode, string lastVersion, ref int installStatus)
     {
       const string subKeyName = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-      var keyLocalMachine = Registry.LocalMachine.OpenSubKey(subKeyName);
-
+      using (var keyLocalMachine = Registry.LocalMachine.OpenSubKey(subKeyName))
       if (keyLocalMachine != null)
       {
         string[] ids = keyLocalMachine.GetSubKeyNames();
         foreach (var id in ids)
         {
-          var key = keyLocalMachine.OpenSubKey(id);
+          using (var key = keyLocalMachine.OpenSubKey(id))
           if (key != null && key.GetValue("DisplayName") != null && key.GetValue("DisplayVersion") != null)
           {
             var dispName = key.GetValue("DisplayName").ToString();
@@ -634,7 +669,7 @@ namespace MelriVia.Service
 
           _logger.DebugFormat(CultureInfo.InvariantCulture,
             "Copy file: {0} to {1}", sourcePath, destPath);
-          File.Copy(sourcePath, destPath);
+          File.Copy(sourcePath, destPath, true);
         }
         else
         {
@@ -728,7 +763,7 @@ namespace MelriVia.Service
         if (hk != null)
         {
           var strCurrentVersion = hk.GetValue("DisplayVersion")?.ToString();
-          if (strVersion == strCurrentVersion || string.IsNullOrEmpty(strVersion))
+          if ((strVersion == strCurrentVersion || string.IsNullOrEmpty(strVersion)) && hk.GetValue("UninstallString") != null)
           {
             var strUninstString = hk.GetValue("UninstallString")?.ToString().ToLower(CultureInfo.InvariantCulture);
             if (strUninstString.Contains("msiexec"))
@@ -833,7 +868,7 @@ namespace MelriVia.Service
         if (!string.IsNullOrEmpty(pInfo.OpenUrl))
         {
           _logger.InfoFormat("Rebooting and OPEN URL=[{0}]", pInfo.OpenUrl);
-          using (var hk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce"))
+          using (var hk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", true))
           {
             if (hk != null)
             {
