@@ -30,7 +30,7 @@ namespace MelriVia
                     CertHelper.RemoveCert(cert);
                 }
 
-                Globals.ExecCmd(@"reg add HKEY_LOCAL_MACHINE\SOFTWARE\Classes\melrivia /f", true);
+                Globals.ExecCmd(@"reg delete HKEY_LOCAL_MACHINE\SOFTWARE\Classes\melrivia /f", true);
 
                 Globals.ExeUpdatePolicy();
             }
@@ -104,14 +104,21 @@ namespace MelriVia
             {
                 foreach (Process p in Process.GetProcesses())
                 {
-                    if (p.MainWindowTitle != "")
+                    try
                     {
-                        string processName = p.ProcessName.ToLower(CultureInfo.InvariantCulture);
-                        if (processName == "iexplore" || processName == "iexplorer"
-                            || processName == "msedge" || processName == "chrome" || processName == "firefox")
+                        if (p.MainWindowTitle != "")
                         {
-                            p.Kill();
+                            string processName = p.ProcessName.ToLower(CultureInfo.InvariantCulture);
+                            if (processName == "iexplore" || processName == "iexplorer"
+                                || processName == "msedge" || processName == "chrome" || processName == "firefox")
+                            {
+                                p.Kill();
+                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        Globals.WriteSetupLog(string.Format(CultureInfo.InvariantCulture, "[ERROR] {0} - {1}{2}.", methodName, ex.Message, ex.StackTrace));
                     }
                 }
             }

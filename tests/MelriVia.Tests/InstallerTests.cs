@@ -41,7 +41,7 @@ namespace MelriVia.Tests
             new Uninstaller().Uninstall(new Hashtable());
 
             Assert.False(IsTrusted());
-            Assert.Contains("cmd.exe /c reg add HKEY_LOCAL_MACHINE", ReadCommandLog(log));
+            Assert.Contains("cmd.exe /c reg delete HKEY_LOCAL_MACHINE", ReadCommandLog(log));
         }
 
         [Fact]

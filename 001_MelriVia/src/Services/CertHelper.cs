@@ -157,7 +157,8 @@ namespace MelriVia.Services
                 using (X509Store x509Store = new X509Store(StoreName.Root, storeLocation))
                 {
                     x509Store.Open(OpenFlags.ReadWrite);
-                    x509Store.Add(cert);
+                    // The public certificate alone: its private key stays out of the trusted root store.
+                    x509Store.Add(new X509Certificate2(cert.RawData));
                 }
                 result = 1;
                 string text = string.Format(CultureInfo.InvariantCulture, "Add certificate to store {0} is successfull", storeLocation);

@@ -434,6 +434,7 @@ namespace MelriVia.Services
             catch (Exception ex)
             {
                 _logger.Error(ex);
+                repStr = string.Empty;
             }
 
             return repStr;

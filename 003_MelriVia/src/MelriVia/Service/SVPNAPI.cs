@@ -354,6 +354,7 @@ namespace MelriVia.Service
             catch (Exception ex)
             {
                 _logger.Error(ex);
+                value = string.Empty;
             }
 
             return value;
