@@ -189,7 +189,7 @@ namespace MelriVia
             }
         }
 
-        public static bool IslatestVersion(string currentVersion, string latestVersion)
+        public static bool IsLatestVersion(string currentVersion, string latestVersion)
         {
             if (string.IsNullOrEmpty(currentVersion))
                 return false;
@@ -230,7 +230,7 @@ namespace MelriVia
         /// The packed GUID that Installer\UpgradeCodes names its keys by: the first three groups reversed,
         /// the last two with each byte's digits swapped.
         /// </summary>
-        public static string GetTransFormGuid(string guid)
+        public static string GetTransformedGuid(string guid)
         {
             var chars = (guid ?? string.Empty).Replace("{", "").Replace("}", "").Replace("-", "").ToCharArray();
             if (chars.Length != 32)

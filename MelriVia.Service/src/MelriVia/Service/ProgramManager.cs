@@ -42,38 +42,38 @@ namespace MelriVia.Service
 
         foreach (var pInfo in programs)
         {
-          var verionCheckSuccess = false;
+          var versionCheckSuccess = false;
           var installStatus = 0;
 
           try
           {
             switch (pInfo.VersionCheckMethod)
             {
-              case 1:
-                verionCheckSuccess = CheckProgramVersionDotNet(pInfo.Version, ref installStatus);
-                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+              case (int)UnfyVer.unfyVer_DotNet:
+                versionCheckSuccess = CheckProgramVersionDotNet(pInfo.Version, ref installStatus);
+                pInfo.VerionCheckStatus = versionCheckSuccess ? 1 : 0;
                 pInfo.InstalledStatus = installStatus;
                 break;
 
-              case 2:
-                verionCheckSuccess = CheckVersionActiveX(pInfo.ExtraData, pInfo.Version, ref installStatus);
-                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+              case (int)UnfyVer.unfyVer_ActiveX:
+                versionCheckSuccess = CheckVersionActiveX(pInfo.ExtraData, pInfo.Version, ref installStatus);
+                pInfo.VerionCheckStatus = versionCheckSuccess ? 1 : 0;
                 pInfo.InstalledStatus = installStatus;
                 break;
 
-              case 3:
-                verionCheckSuccess =
+              case (int)UnfyVer.unfyVer_Exe:
+                versionCheckSuccess =
                   CheckProgramVersionExe(pInfo.ExtraData, pInfo.Version, ref installStatus);
-                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                pInfo.VerionCheckStatus = versionCheckSuccess ? 1 : 0;
                 pInfo.InstalledStatus = installStatus;
                 break;
 
-              case 4:
+              case (int)UnfyVer.unfyVer_msi:
                 if (pInfo.Name.Contains("LORREVEXClient"))
                 {
-                  verionCheckSuccess =
+                  versionCheckSuccess =
                     CheckProgramVersionLORREVEXClient(pInfo.Version, ref installStatus);
-                  pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                  pInfo.VerionCheckStatus = versionCheckSuccess ? 1 : 0;
                   pInfo.InstalledStatus = installStatus;
                 }
                 else
@@ -86,30 +86,30 @@ namespace MelriVia.Service
                   else
                   {
                     var productCode = GetProductCodeFromUpgradeCode(pInfo.ExtraData);
-                    verionCheckSuccess =
+                    versionCheckSuccess =
                       CheckVersionSystem(productCode, pInfo.Version, ref installStatus);
-                    pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                    pInfo.VerionCheckStatus = versionCheckSuccess ? 1 : 0;
                     pInfo.InstalledStatus = installStatus;
                   }
                 }
 
                 break;
 
-              case 5:
-                verionCheckSuccess =
+              case (int)UnfyVer.unfyVer_SBCBoker:
+                versionCheckSuccess =
                   CheckProgramVersionSBCBroker(pInfo.Version, ref installStatus);
-                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                pInfo.VerionCheckStatus = versionCheckSuccess ? 1 : 0;
                 pInfo.InstalledStatus = installStatus;
                 break;
-              case 8:
-                verionCheckSuccess =
+              case (int)UnfyVer.unfyVer_Nasca:
+                versionCheckSuccess =
                   CheckProgramVersionNasca(pInfo.Version, ref installStatus);
-                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+                pInfo.VerionCheckStatus = versionCheckSuccess ? 1 : 0;
                 pInfo.InstalledStatus = installStatus;
                 break;
-              case 9:
-                verionCheckSuccess = CheckProgramVersionAppx(ref installStatus);
-                pInfo.VerionCheckStatus = verionCheckSuccess ? 1 : 0;
+              case (int)UnfyVer.unfyVer_Appx:
+                versionCheckSuccess = CheckProgramVersionAppx(ref installStatus);
+                pInfo.VerionCheckStatus = versionCheckSuccess ? 1 : 0;
                 pInfo.InstalledStatus = installStatus;
                 break;
             }
@@ -144,7 +144,7 @@ namespace MelriVia.Service
         _logger.Info("Installing programs...");
         foreach (var pInfo in programs)
         {
-          if (pInfo.VerionCheckStatus == 1)
+          if (pInfo.VerionCheckStatus == (int)UnfyVerStatus.OK)
           {
             _logger.WarnFormat(CultureInfo.InvariantCulture,
               "{0} program is latest.", pInfo.FileName);
@@ -206,17 +206,17 @@ namespace MelriVia.Service
                   "Installing program: {0}", pInfo.Name);
                 switch (pInfo.SetupFileType)
                 {
-                  case 2:
+                  case (int)FileType.Exe:
                     StartProgramInstallExe(pInfo);
                     break;
-                  case 3:
+                  case (int)FileType.Msi:
                     StartProgramInstallMsi(pInfo);
                     break;
-                  case 4:
+                  case (int)FileType.SBCBroker:
                     StartProgramInstallMsi(pInfo);
                     break;
-                  case 6:
-                    StartProgramInstall_Appx(pInfo);
+                  case (int)FileType.Appx:
+                    StartProgramInstallAppx(pInfo);
                     break;
                 }
 
@@ -396,7 +396,7 @@ namespace MelriVia.Service
         var currVer = Globals.RegistryLocalMachine(subKeyName, keyName);
         if (!string.IsNullOrEmpty(currVer))
           installStatus = 1;
-        return Globals.IslatestVersion(currVer, lastVer);
+        return Globals.IsLatestVersion(currVer, lastVer);
       }
       else if (extraData == "bigipedgeclient" || extraData == "f5vpnapi" || extraData == "apm")
       {
@@ -419,7 +419,7 @@ namespace MelriVia.Service
         {
           installStatus = 1;
           var fvi = FileVersionInfo.GetVersionInfo(fpath);
-          return Globals.IslatestVersion(fvi.FileVersion, lastVer);
+          return Globals.IsLatestVersion(fvi.FileVersion, lastVer);
         }
       }
       else
@@ -441,7 +441,7 @@ namespace MelriVia.Service
       if (!string.IsNullOrEmpty(currVersion))
       {
         installStatus = 1;
-        return Globals.IslatestVersion(currVersion, lastVersion);
+        return Globals.IsLatestVersion(currVersion, lastVersion);
       }
 
       return false;
@@ -466,7 +466,7 @@ namespace MelriVia.Service
                 string.Equals(id, productCode, StringComparison.CurrentCultureIgnoreCase))
             {
               installStatus = 1;
-              return Globals.IslatestVersion(dispVersion, lastVersion);
+              return Globals.IsLatestVersion(dispVersion, lastVersion);
             }
           }
         }
@@ -576,7 +576,7 @@ namespace MelriVia.Service
     private string GetProductCodeFromUpgradeCode(string strUpgradeCode)
     {
       var strProductCode = "";
-      var strTransformedGuid = Globals.GetTransFormGuid(strUpgradeCode);
+      var strTransformedGuid = Globals.GetTransformedGuid(strUpgradeCode);
       var hk = Registry.LocalMachine.OpenSubKey(
         @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UpgradeCodes\" + strTransformedGuid);
 
@@ -592,13 +592,13 @@ namespace MelriVia.Service
           }
         }
 
-        return GetOrgineGuid(strProductCode);
+        return GetOriginalGuid(strProductCode);
       }
 
       return string.Empty;
     }
 
-    private string GetOrgineGuid(string sTransformedGuid)
+    private string GetOriginalGuid(string sTransformedGuid)
     {
       if (sTransformedGuid.Length < 32)
       {
@@ -728,7 +728,7 @@ namespace MelriVia.Service
         string.Format(CultureInfo.InvariantCulture, "/i \"{0}\" /q", pInfo.FullSetupPath));
     }
 
-    private void StartProgramInstall_Appx(ProgramInfo pInfo)
+    private void StartProgramInstallAppx(ProgramInfo pInfo)
     {
       Globals.ExecPowerShell(
         string.Format(CultureInfo.InvariantCulture, "Add-AppxPackage -Path '{0}'",
@@ -819,7 +819,7 @@ namespace MelriVia.Service
         strCurrentVer = hk.GetValue("Version")?.ToString();
       }
 
-      var isLatestVer = Globals.IslatestVersion(strCurrentVer, strLastVer);
+      var isLatestVer = Globals.IsLatestVersion(strCurrentVer, strLastVer);
       if (!File.Exists(@"C:\Program Files (x86)\Samsung SDS\SBCBroker\SBCAdminBroker.exe"))
       {
         isLatestVer = false;
@@ -839,24 +839,24 @@ namespace MelriVia.Service
       _logger.InfoFormat("{0}, UninstallMethod=[{1}]", pInfo.Name, pInfo.UninstallMethod);
       var strUnInstallMethod = pInfo.UninstallMethod;
       _logger.InfoFormat("{0} UnInstall Processing...", pInfo.Name);
-      if (strUnInstallMethod == "Sys07002")
+      if (strUnInstallMethod == Constants.UNINSTALL_SYSTEM)
       {
         UnInstallFromControlPanel(pInfo.UninstallParam, "");
       }
-      else if (strUnInstallMethod == "Sys07004")
+      else if (strUnInstallMethod == Constants.UNINSTALL_SYSTEM2)
       {
         var strProductCode = GetProductCodeFromUpgradeCode(pInfo.UninstallParam);
         UnInstallFromControlPanel(strProductCode, "");
       }
-      else if (strUnInstallMethod == "Sys07003")
+      else if (strUnInstallMethod == Constants.UNINSTALL_CMD)
       {
         UnInstallFromUninstallString(pInfo.UninstallParam);
       }
-      else if (strUnInstallMethod == "Sys07005")
+      else if (strUnInstallMethod == Constants.UNINSTALL_SETUP)
       {
         Globals.ExecuteExe(pInfo.FullSetupPath, pInfo.UninstallParam);
       }
-      else if (strUnInstallMethod == "Sys07006")
+      else if (strUnInstallMethod == Constants.UNINSTALL_CITRIX)
       {
         UnInstallCitrix(pInfo.FullSetupPath, pInfo.UninstallParam);
       }
@@ -911,7 +911,7 @@ namespace MelriVia.Service
           UnInstallFromUninstallString("MsiExec.exe /passive /X{B124E6D3-91B4-4E3C-AD03-BA959B223537}");
         }
 
-        var sProgramRoot = Environment.Is64BitOperatingSystem ? @"C:\Program Files (x86)" : @"C:\Program Files";
+        var sProgramRoot = Environment.Is64BitOperatingSystem ? Constants.PROGRAM_FILES_X86_PATH : Constants.PROGRAM_FILES_PATH;
         var strCitrixPath = string.Format(CultureInfo.InvariantCulture,
           "{0}\\Citrix\\ICA Client", sProgramRoot);
         var path = string.Format(CultureInfo.InvariantCulture,
@@ -972,25 +972,25 @@ namespace MelriVia.Service
     
     public void SetRegStringValue()
     {
-      Globals.SetRegStringValue(@"Software\Citrix\XenDesktop\DesktopViewer\DT-SECSBC03",
+      Globals.SetRegStringValue(Constants.REG_PATH_SECSBC03,
         "InternalWindowState", "Maximized");
-      Globals.DeleteRegField(@"Software\Citrix\XenDesktop\DesktopViewer\DT-SECSBC03",
+      Globals.DeleteRegField(Constants.REG_PATH_SECSBC03,
         "SessionSizeHeight");
-      Globals.DeleteRegField(@"Software\Citrix\XenDesktop\DesktopViewer\DT-SECSBC03",
+      Globals.DeleteRegField(Constants.REG_PATH_SECSBC03,
         "SessionSizeWidth");
 
-      Globals.SetRegStringValue(@"Software\Citrix\XenDesktop\DesktopViewer\DT-SECSBC12",
+      Globals.SetRegStringValue(Constants.REG_PATH_SECSBC12,
         "InternalWindowState", "Maximized");
-      Globals.DeleteRegField(@"Software\Citrix\XenDesktop\DesktopViewer\DT-SECSBC12",
+      Globals.DeleteRegField(Constants.REG_PATH_SECSBC12,
         "SessionSizeHeight");
-      Globals.DeleteRegField(@"Software\Citrix\XenDesktop\DesktopViewer\DT-SECSBC12",
+      Globals.DeleteRegField(Constants.REG_PATH_SECSBC12,
         "SessionSizeWidth");
 
-      Globals.SetRegStringValue(@"Software\Citrix\XenDesktop\DesktopViewer\DT-SECTEST",
+      Globals.SetRegStringValue(Constants.REG_PATH_SECTEST,
         "InternalWindowState", "Maximized");
-      Globals.DeleteRegField(@"Software\Citrix\XenDesktop\DesktopViewer\DT-SECTEST",
+      Globals.DeleteRegField(Constants.REG_PATH_SECTEST,
         "SessionSizeHeight");
-      Globals.DeleteRegField(@"Software\Citrix\XenDesktop\DesktopViewer\DT-SECTEST",
+      Globals.DeleteRegField(Constants.REG_PATH_SECTEST,
         "SessionSizeWidth");
     }
 
@@ -1074,7 +1074,7 @@ namespace MelriVia.Service
         if (fileInfo?.FileVersion != null)
           currentVersion = fileInfo.FileVersion;
 
-        return Globals.IslatestVersion(currentVersion, strLastVersion);
+        return Globals.IsLatestVersion(currentVersion, strLastVersion);
       }
       catch (Exception ex)
       {
