@@ -35,7 +35,7 @@ namespace MelriVia
                     return;
                 }
             }
-            ILog _logger = LogManager.GetLogger((MethodInfo.GetCurrentMethod()).DeclaringType);
+            ILog _logger = LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
             _logger.Info("\n\n==================== App START ====================");
             _logger.InfoFormat(CultureInfo.InvariantCulture, "Version: {0}", Assembly.GetEntryAssembly().GetName().Version);
 

@@ -38,12 +38,12 @@ namespace MelriVia.Services
                     Globals.WriteSetupLog(string.Format(CultureInfo.InvariantCulture, "[DEBUG] {0} - {1}.", methodName, result));
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                _log.Error("Failed to get certificate", ex2);
+                _log.Error("Failed to get certificate", ex);
                 if (writeSetupLog)
                 {
-                    Globals.WriteSetupLog(string.Format(CultureInfo.InvariantCulture, "[ERROR] {0} - {1}{2}.", methodName, ex2.Message, ex2.StackTrace));
+                    Globals.WriteSetupLog(string.Format(CultureInfo.InvariantCulture, "[ERROR] {0} - {1}{2}.", methodName, ex.Message, ex.StackTrace));
                 }
             }
             return cert;
@@ -58,11 +58,10 @@ namespace MelriVia.Services
             {
                 byte[] bytes = Convert.FromBase64String(LorrevexApi.PCERT());
                 secureString = new SecureString();
-                string @string = Encoding.UTF8.GetString(bytes);
-                for (int i = 0; i < @string.Length; i++)
+                string password = Encoding.UTF8.GetString(bytes);
+                for (int i = 0; i < password.Length; i++)
                 {
-                    char c = @string[i];
-                    secureString.AppendChar(c);
+                    secureString.AppendChar(password[i]);
                 }
                 secureString.MakeReadOnly();
             }
@@ -81,9 +80,9 @@ namespace MelriVia.Services
             string methodName = method.ReflectedType.Name + "." + method.Name;
             try
             {
-                foreach(object keyFlag in Enum.GetValues(typeof(X509KeyStorageFlags)))
+                foreach (X509KeyStorageFlags keyFlag in Enum.GetValues(typeof(X509KeyStorageFlags)))
                 {
-                    cert = new X509Certificate2(pfxFile, secureString, (X509KeyStorageFlags)keyFlag);
+                    cert = new X509Certificate2(pfxFile, secureString, keyFlag);
                     if (cert.PrivateKey != null)
                     {
                         break;
@@ -114,10 +113,10 @@ namespace MelriVia.Services
                     byte[] rawData = new byte[length];
                     if (fileStream.Read(rawData, 0, length) > 0)
                     {
-                        foreach (object keyFlag in Enum.GetValues(typeof(X509KeyStorageFlags)))
+                        foreach (X509KeyStorageFlags keyFlag in Enum.GetValues(typeof(X509KeyStorageFlags)))
                         {
                             cert = new X509Certificate2();
-                            cert.Import(rawData, secureString, (X509KeyStorageFlags)keyFlag);
+                            cert.Import(rawData, secureString, keyFlag);
                             if (cert.PrivateKey != null)
                             {
                                 break;
@@ -141,8 +140,8 @@ namespace MelriVia.Services
         {
             MethodBase method = MethodBase.GetCurrentMethod();
             string methodName = method.ReflectedType.Name + "." + method.Name;
-            int num = AddCertToStore(cert, StoreLocation.LocalMachine) + AddCertToStore(cert, StoreLocation.CurrentUser);
-            string text = ((num <= 0) ? "Certificate not added." : "Add certificate is successfull.");
+            int storeCount = AddCertToStore(cert, StoreLocation.LocalMachine) + AddCertToStore(cert, StoreLocation.CurrentUser);
+            string text = ((storeCount <= 0) ? "Certificate not added." : "Add certificate is successfull.");
             _log.Debug(text);
             Globals.WriteSetupLog(string.Format(CultureInfo.InvariantCulture, "[DEBUG] {0} - {1}.", methodName, text));
         }
@@ -178,8 +177,8 @@ namespace MelriVia.Services
         {
             MethodBase method = MethodBase.GetCurrentMethod();
             string methodName = method.ReflectedType.Name + "." + method.Name;
-            int num = RemoveCertFromStore(cert, StoreLocation.LocalMachine) + RemoveCertFromStore(cert, StoreLocation.CurrentUser);
-            string text = ((num <= 0) ? "Certificate not removed." : "Remove certificate is successfull.");
+            int storeCount = RemoveCertFromStore(cert, StoreLocation.LocalMachine) + RemoveCertFromStore(cert, StoreLocation.CurrentUser);
+            string text = ((storeCount <= 0) ? "Certificate not removed." : "Remove certificate is successfull.");
             _log.Debug(text);
             Globals.WriteSetupLog(string.Format(CultureInfo.InvariantCulture, "[DEBUG] {0} - {1}.", methodName, text));
         }

@@ -33,8 +33,7 @@ namespace MelriVia.Services
                 rijndaelManaged.Key = Encoding.UTF8.GetBytes(key);
                 rijndaelManaged.IV = new byte[16];
 
-                RijndaelManaged cipher = rijndaelManaged;
-                var transform = cipher.CreateEncryptor(cipher.Key, cipher.IV);
+                var transform = rijndaelManaged.CreateEncryptor(rijndaelManaged.Key, rijndaelManaged.IV);
                 byte[] bytes = null;
 
                 using (MemoryStream memoryStream = new MemoryStream())

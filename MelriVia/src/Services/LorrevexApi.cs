@@ -250,79 +250,61 @@ namespace MelriVia.Services
                 switch (revData.Method)
                 {
                     case "INI":
-                        int INIResult = INI();
-                        repStr = INIResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = INI().ToString(CultureInfo.InvariantCulture);
                         repStr = revData.Method + "|" + repStr;
                         break;
                     case "IEI":
-                        int IEIResult = IEI();
-                        repStr = IEIResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = IEI().ToString(CultureInfo.InvariantCulture);
                         break;
                     case "IEI2":
-                        IEIResult = IEI2();
-                        repStr = IEIResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = IEI2().ToString(CultureInfo.InvariantCulture);
                         repStr = revData.Method + "|" + repStr;
                         break;
                     case "ENPC":
                         string[] strPara = revData.Params.Split('|');
                         Globals.GwUrl = strPara[0];
-                        int ENPCResult = ENPC(strPara[0], strPara[1], strPara[2], Convert.ToInt32(strPara[3], CultureInfo.InvariantCulture));
-                        repStr = ENPCResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = ENPC(strPara[0], strPara[1], strPara[2], Convert.ToInt32(strPara[3], CultureInfo.InvariantCulture)).ToString(CultureInfo.InvariantCulture);
                         break;
                     case "ISI":
-                        int ISIResult = ISI();
-                        repStr = ISIResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = ISI().ToString(CultureInfo.InvariantCulture);
                         repStr = revData.Method + "|" + repStr;
                         break;
                     case "IEV":
                         repStr = Marshal.PtrToStringAuto(IEV()).ToString(CultureInfo.InvariantCulture);
                         break;
                     case "IVE":
-
-                        int IVEResult = IVE();
-
-                        repStr = IVEResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = IVE().ToString(CultureInfo.InvariantCulture);
                         repStr = revData.Method + "|" + repStr;
                         break;
                     case "EIF":
-                        int EIFResult = EIF();
-                        repStr = EIFResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = EIF().ToString(CultureInfo.InvariantCulture);
                         break;
                     case "CFP":
-                        int CFPResult = CFP();
-                        repStr = CFPResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = CFP().ToString(CultureInfo.InvariantCulture);
                         break;
                     case "COSV":
-                        int COSVResult = COSV();
-                        repStr = COSVResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = COSV().ToString(CultureInfo.InvariantCulture);
                         break;
                     case "CSPHONE":
-                        int CSPHONEResult = CSPHONE(Globals.GwUrl);
-                        repStr = CSPHONEResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = CSPHONE(Globals.GwUrl).ToString(CultureInfo.InvariantCulture);
                         break;
                     case "ESTP":
-                        int ESTPResult = ESTP();
-                        repStr = ESTPResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = ESTP().ToString(CultureInfo.InvariantCulture);
                         break;
                     case "ISC":
-                        int ISCResult = ISC();
-                        repStr = ISCResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = ISC().ToString(CultureInfo.InvariantCulture);
                         break;
                     case "ISD":
-                        int ISDResult = ISD();
-                        repStr = ISDResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = ISD().ToString(CultureInfo.InvariantCulture);
                         break;
                     case "REIF":
-                        int REIFResult = REIF();
-                        repStr = REIFResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = REIF().ToString(CultureInfo.InvariantCulture);
                         break;
                     case "RESAT":
-                        int RESATResult = RESAT();
-                        repStr = RESATResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = RESAT().ToString(CultureInfo.InvariantCulture);
                         break;
                     case "NascaHealthCheck":
-                        int NascaHealthCheckResult = NascaHealthCheck();
-                        repStr = NascaHealthCheckResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = NascaHealthCheck().ToString(CultureInfo.InvariantCulture);
                         break;
                     case "get_MARS":
                         repStr = Marshal.GetObjectForNativeVariant(get_MARS()).ToString();
@@ -341,8 +323,7 @@ namespace MelriVia.Services
                         repStr = Marshal.GetObjectForNativeVariant(UEI()).ToString();
                         break;
                     case "CheckTrustSite":
-                        int CheckTrustSiteResult = CheckTrustSite(revData.Params);
-                        repStr = CheckTrustSiteResult.ToString(CultureInfo.InvariantCulture);
+                        repStr = CheckTrustSite(revData.Params).ToString(CultureInfo.InvariantCulture);
                         break;
                     case "AddTrustSite":
                         AddTrustSite();
