@@ -28,7 +28,7 @@ namespace MelriVia.Service
                 if (_certificate.PrivateKey != null)
                 {
                     if (!useFlag)
-                        _logger.Debug(string.Format(System.Globalization.CultureInfo.InvariantCulture, "GetCert is successfull."));
+                        _logger.Debug("GetCert is successfull.");
                     else
                         _logger.DebugFormat(System.Globalization.CultureInfo.InvariantCulture, "GetCert is successfull with X509KeyStorageFlags: {0}.", flag);
                 }
@@ -63,26 +63,26 @@ namespace MelriVia.Service
 
         public static X509Certificate2 GetCert()
         {
-            var oMethodBase = System.Reflection.MethodBase.GetCurrentMethod();
+            var method = System.Reflection.MethodBase.GetCurrentMethod();
 
             try
             {
-                _passwd = UTF8Encoding.UTF8.GetString(System.Convert.FromBase64String(SVPNAPI.PCERT().ToString(System.Globalization.CultureInfo.InvariantCulture).ToString()));
+                _passwd = Encoding.UTF8.GetString(System.Convert.FromBase64String(SVPNAPI.PCERT()));
                 _pfxFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\melrivia.pfx";
 
-                bool isSucess = GetCert(false, X509KeyStorageFlags.DefaultKeySet);
-                if (!isSucess)
-                    isSucess = GetCert(true, X509KeyStorageFlags.PersistKeySet);
-                if (!isSucess)
-                    isSucess = GetCert(true, X509KeyStorageFlags.MachineKeySet);
-                if (!isSucess)
-                    isSucess = GetCert(true, X509KeyStorageFlags.Exportable);
-                if (!isSucess)
-                    isSucess = GetCert(true, X509KeyStorageFlags.UserKeySet);
-                if (!isSucess)
-                    isSucess = GetCert(true, X509KeyStorageFlags.DefaultKeySet);
+                bool isSuccess = GetCert(false, X509KeyStorageFlags.DefaultKeySet);
+                if (!isSuccess)
+                    isSuccess = GetCert(true, X509KeyStorageFlags.PersistKeySet);
+                if (!isSuccess)
+                    isSuccess = GetCert(true, X509KeyStorageFlags.MachineKeySet);
+                if (!isSuccess)
+                    isSuccess = GetCert(true, X509KeyStorageFlags.Exportable);
+                if (!isSuccess)
+                    isSuccess = GetCert(true, X509KeyStorageFlags.UserKeySet);
+                if (!isSuccess)
+                    isSuccess = GetCert(true, X509KeyStorageFlags.DefaultKeySet);
 
-                if (!isSucess)
+                if (!isSuccess)
                 {
                     using (FileStream fs = new FileStream(_pfxFile, FileMode.Open, FileAccess.Read))
                     {
@@ -90,15 +90,15 @@ namespace MelriVia.Service
                         byte[] data = new byte[iLen];
                         fs.Read(data, 0, iLen);
 
-                        isSucess = GetCertFromRawData(data, X509KeyStorageFlags.PersistKeySet);
-                        if (!isSucess)
-                            isSucess = GetCertFromRawData(data, X509KeyStorageFlags.MachineKeySet);
-                        if (!isSucess)
-                            isSucess = GetCertFromRawData(data, X509KeyStorageFlags.Exportable);
-                        if (!isSucess)
-                            isSucess = GetCertFromRawData(data, X509KeyStorageFlags.UserKeySet);
-                        if (!isSucess)
-                            isSucess = GetCertFromRawData(data, X509KeyStorageFlags.DefaultKeySet);
+                        isSuccess = GetCertFromRawData(data, X509KeyStorageFlags.PersistKeySet);
+                        if (!isSuccess)
+                            isSuccess = GetCertFromRawData(data, X509KeyStorageFlags.MachineKeySet);
+                        if (!isSuccess)
+                            isSuccess = GetCertFromRawData(data, X509KeyStorageFlags.Exportable);
+                        if (!isSuccess)
+                            isSuccess = GetCertFromRawData(data, X509KeyStorageFlags.UserKeySet);
+                        if (!isSuccess)
+                            isSuccess = GetCertFromRawData(data, X509KeyStorageFlags.DefaultKeySet);
                     }
                 }
             }
@@ -106,7 +106,7 @@ namespace MelriVia.Service
             {
                 _certificate = null;
                 _logger.Error(ex);
-                Globals.LogToFileAppend(oMethodBase.ReflectedType.Name + "." + oMethodBase.Name + " - Get Password " + ex.Message);
+                Globals.LogToFileAppend(method.ReflectedType.Name + "." + method.Name + " - Get Password " + ex.Message);
             }
 
             return _certificate;

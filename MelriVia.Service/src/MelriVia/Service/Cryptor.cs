@@ -41,7 +41,7 @@ namespace MelriVia.Service
                 {
                     using (CryptoStream cs = new CryptoStream(ms, crypto, CryptoStreamMode.Write))
                     {
-                        byte[] plainBytes = UTF8Encoding.UTF8.GetBytes(input);
+                        byte[] plainBytes = Encoding.UTF8.GetBytes(input);
                         cs.Write(plainBytes, 0, plainBytes.Length);
                     }
                     encryptedBytes = ms.ToArray();
@@ -75,7 +75,7 @@ namespace MelriVia.Service
             sm2Engine.Init(true, new ParametersWithRandom(publicKey, new SecureRandom()));
 
             // Get the text, then retrieve its bytes
-            byte[] plainBytes = UTF8Encoding.UTF8.GetBytes(text);
+            byte[] plainBytes = Encoding.UTF8.GetBytes(text);
 
             byte[] cipherTextBytes = sm2Engine.ProcessBlock(plainBytes, 0, plainBytes.Length);
             // Our final SM2 ciphertext base64 string

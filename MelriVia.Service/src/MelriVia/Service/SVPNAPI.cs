@@ -170,9 +170,9 @@ namespace MelriVia.Service
                         break;
 
                     case "ENPC":
-                        string[] pramList = revData.Params.Split('|');
-                        Globals.GwUrl = pramList[0];
-                        value = ENPC(pramList[0], pramList[1], pramList[2], Convert.ToInt32(pramList[3], CultureInfo.InvariantCulture)).ToString(CultureInfo.InvariantCulture);
+                        string[] enpcParams = revData.Params.Split('|');
+                        Globals.GwUrl = enpcParams[0];
+                        value = ENPC(enpcParams[0], enpcParams[1], enpcParams[2], Convert.ToInt32(enpcParams[3], CultureInfo.InvariantCulture)).ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "ISI":
@@ -223,10 +223,10 @@ namespace MelriVia.Service
                     case "get_MARS":
                         value = Marshal.GetObjectForNativeVariant(get_MARS()).ToString();
                         var takeTop = 20;
-                        var marsDistinc = Cryptor.Base64Decode(value).Split('|').Where(x => !string.IsNullOrEmpty(x)).Distinct();
-                        if (marsDistinc.Count() > takeTop)
+                        var marsDistinct = Cryptor.Base64Decode(value).Split('|').Where(x => !string.IsNullOrEmpty(x)).Distinct();
+                        if (marsDistinct.Count() > takeTop)
                         {
-                            value = Cryptor.Base64Encode(string.Join("|", marsDistinc.Take(20)));
+                            value = Cryptor.Base64Encode(string.Join("|", marsDistinct.Take(takeTop)));
                         }
                         value = Cryptor.ECCEncrypt(revData.Params + "|" + value);
                         break;
@@ -302,9 +302,9 @@ namespace MelriVia.Service
                         break;
 
                     case "ENPC_WOS":
-                        string[] pramList2 = revData.Params.Split('|');
-                        Globals.GwUrl = pramList2[0];
-                        value = ENPC_WOS(pramList2[0], pramList2[1], pramList2[2]).ToString(CultureInfo.InvariantCulture);
+                        string[] enpcWosParams = revData.Params.Split('|');
+                        Globals.GwUrl = enpcWosParams[0];
+                        value = ENPC_WOS(enpcWosParams[0], enpcWosParams[1], enpcWosParams[2]).ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "RESAT_WOS":
