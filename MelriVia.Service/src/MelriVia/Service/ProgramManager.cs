@@ -17,7 +17,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.CompilerServices;
-using Type = System.Type;
 
 namespace MelriVia.Service
 {

@@ -7,7 +7,6 @@ using System.Text;
 using log4net;
 using Newtonsoft.Json;
 using MelriVia.Model;
-using ILog = log4net.ILog;
 
 namespace MelriVia.Service
 {
